@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         if (ActualTransparencyLevel != WindowTransparencyLevel.Mica)
         {
             // Falls back to white when the theme defines no LayerFillBrush.
-            Background = TryFindResource("LayerFillBrush", out var brush)
+            Background = this.TryFindResource("LayerFillBrush", out var brush)
                          && brush is IBrush ib ? ib : Brushes.White;
         }
 
@@ -153,7 +153,7 @@ public partial class MainWindow : Window
             // dispatcher.
             await um.DownloadUpdatesAsync(updates, progress => Dispatcher.UIThread.Invoke(() => downloadProgress.Value = progress));
             
-            ApplicationPersistentStorage.SaveServerUriHistory(new(new Uri(new Uri(updateUrl), "/")));
+            ApplicationPersistentStorage.SaveServerUriHistory([new Uri(new Uri(updateUrl), "/")]);
             
             // This restarts the application, so it must come after everything above has been done.
             um.ApplyUpdatesAndRestart(updates);
@@ -385,7 +385,7 @@ public partial class MainWindow : Window
         {
             var provider = new AvaloniaOidcBearerTokenProvider(identityProvider, TopLevel.GetTopLevel(this));
 
-            var success = await provider.LoginAsync();
+            var success = await provider.LoginAsync("", default);
 
             if (!success)
             {
