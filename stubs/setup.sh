@@ -19,12 +19,14 @@ fi
 cp certs/ca.crt /usr/local/share/ca-certificates/lanvidor-stand-in-ca.crt
 update-ca-certificates >/dev/null
 
-# The environments of the data file, one name it doesn't know, and the identity provider.
+# The environments of the data file, one name it doesn't know, and the identity provider; and
+# "offline" on an address where nothing listens, for a network error.
 names="$(sed -n 's/^  "\([a-z0-9-]*\)": {.*/\1/p' environments.json) unknown login"
 hosts="$(grep -v '# lanvidor stand-in' /etc/hosts || true)"
 {
     echo "$hosts"
     for name in $names; do echo "127.0.0.1 $name.lanvidor.com # lanvidor stand-in"; done
+    echo "127.0.0.2 offline.lanvidor.com # lanvidor stand-in"
 } > /etc/hosts.new
 cat /etc/hosts.new > /etc/hosts
 rm /etc/hosts.new

@@ -38,6 +38,7 @@ public class StandInTests
     [InlineData("supportonly", "No login providers available")]
     [InlineData("noproviders", "No identity providers configured for this environment")]
     [InlineData("unknown", "Could not fetch identity providers for this environment")]
+    [InlineData("offline", "Failed to load login providers")]
     public async Task An_environment_without_options_to_show_says_why(string name, string message)
     {
         var window = await OpenWithEnvironment(name);
