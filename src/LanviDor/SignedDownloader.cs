@@ -27,14 +27,12 @@ internal class SignedDownloader : HttpClientFileDownloader
     {
         // The token handler wraps the base handler, so every request from this client carries the
         // bearer token.
-        HttpClient httpClient = new HttpClient(new CYSAREX.Authentication.BearerTokenMessageHandler(_tokenProvider)
+        HttpClient httpClient = new HttpClient(new BearerTokenMessageHandler(_tokenProvider)
         {
             InnerHandler = CreateHttpClientHandler()
         });
-        httpClient.DefaultRequestHeaders.UserAgent.Add(Velopack.Sources.HttpClientFileDownloader.UserAgent);
-        IEnumerable<KeyValuePair<string, string>> enumerable =
-            httpRequestHeaders ?? new Dictionary<string, string>();
-        foreach (KeyValuePair<string, string> item in enumerable)
+        httpClient.DefaultRequestHeaders.UserAgent.Add(UserAgent);
+        foreach (var item in httpRequestHeaders ?? new Dictionary<string, string>())
             httpClient.DefaultRequestHeaders.Add(item.Key, item.Value);
         // The timeout argument is taken as minutes, so 0.5 gives a 30 second timeout.
         httpClient.Timeout = TimeSpan.FromMinutes(timeout);
