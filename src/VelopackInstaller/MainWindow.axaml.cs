@@ -11,8 +11,6 @@ using LanviDor;
 using LanviDor.Authentication;
 using CYSAREX.Authentication;
 using Microsoft.Extensions.Logging;
-using System.ComponentModel;
-using System.Reflection;
 
 namespace VelopackInstaller;
 
@@ -125,7 +123,7 @@ public partial class MainWindow : Window
             
             updates = await um.CheckForUpdatesAsync();
         }
-        catch(Exception ex) when (ex is System.Security.Cryptography.CryptographicException)
+        catch (CryptographicException ex)
         {
             Log.LogError(ex, "Update check failed");
             Fail("The application could not be downloaded because its signature could not be verified. Please contact TS Support.");
@@ -270,7 +268,7 @@ public partial class MainWindow : Window
             if (!response.IsSuccessStatusCode)
             {
                 txtLoginStatus.Text =
-                    $"Could not fetch identity providers for this environment";
+                    "Could not fetch identity providers for this environment";
 
                 return;
             }
